@@ -18,7 +18,8 @@ namespace Arbeitszeiterfassung.Sitzungspruefung
             var datenbankTyp = Enum.GetValues<ProgrammDatenbankTyp>().Cast<ProgrammDatenbankTyp?>()
                 .FirstOrDefault(x => args.Length > 0 && string.Equals(x.ToString(), args[0], StringComparison.OrdinalIgnoreCase));
             var modulName = args.Length > 2 ? args[2] : "Chefmodul";
-            var modul = ProgrammModule.Standardmodule().FirstOrDefault(x => string.Equals(x.ModulName, modulName, StringComparison.OrdinalIgnoreCase));
+            var module = ProgrammModule.Standardmodule();
+            var modul = module.FirstOrDefault(x => string.Equals(x.ModulName, modulName, StringComparison.OrdinalIgnoreCase));
             int mitarbeiterIdWert = 0;
             if (args.Length < 2
                 || datenbankTyp == null
@@ -43,7 +44,7 @@ namespace Arbeitszeiterfassung.Sitzungspruefung
             var repository = new DatenbankSitzungsRepository(optionen);
             var prozessId = Environment.ProcessId;
             var prozessPruefung = new LokaleProzessPruefung(
-                ProgrammModule.Standardmodule(),
+                module,
                 prozessId,
                 Environment.MachineName,
                 (ex, text) => Console.Error.WriteLine(text + " " + ex.Message));
@@ -73,7 +74,7 @@ namespace Arbeitszeiterfassung.Sitzungspruefung
 
                 Ausgeben("Andere lokale Prozesse:", prozessPruefung.LadeAndereLokaleProzesse().Select(x => x.Benutzer));
 
-                var intervall = TimeSpan.FromTicks(optionen.AktivZeitfenster.Ticks / 2);
+                var intervall = optionen.AktivZeitfenster / 2;
                 var timer = new Timer(_ => Aktualisieren(registrieren), null, intervall, intervall);
                 Console.ReadLine();
                 timer.DisposeAsync().AsTask().Wait();
