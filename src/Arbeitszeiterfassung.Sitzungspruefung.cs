@@ -65,7 +65,7 @@ ORDER BY ModulName, AnwendungsBenutzer, WindowsBenutzer, ComputerName;";
 
                     AddParameter(command, "@instanzId", _optionen.DatenbankTyp == ProgrammDatenbankTyp.MySql
                         ? instanzId.ToString("D")
-                        : (object)instanzId,
+                        : instanzId,
                         _optionen.DatenbankTyp == ProgrammDatenbankTyp.MySql ? DbType.String : DbType.Guid);
                     if (_optionen.DatenbankTyp != ProgrammDatenbankTyp.MySql)
                         AddParameter(command, "@aktivSekunden", aktivSekunden, DbType.Int32);
@@ -131,7 +131,7 @@ ORDER BY ModulName, AnwendungsBenutzer, WindowsBenutzer, ComputerName;";
                     : "IF OBJECT_ID(N'dbo.ProgrammSitzung', N'U') IS NOT NULL DELETE FROM dbo.ProgrammSitzung WHERE InstanzId = @instanzId;";
                 AddParameter(command, "@instanzId", _optionen.DatenbankTyp == ProgrammDatenbankTyp.MySql
                     ? instanzId.ToString("D")
-                    : (object)instanzId,
+                    : instanzId,
                     _optionen.DatenbankTyp == ProgrammDatenbankTyp.MySql ? DbType.String : DbType.Guid);
                 command.ExecuteNonQuery();
             }
@@ -281,7 +281,7 @@ ON DUPLICATE KEY UPDATE
             string programmVersion,
             bool instanzIdAlsText)
         {
-            AddParameter(command, "@instanzId", instanzIdAlsText ? instanzId.ToString("D") : (object)instanzId, instanzIdAlsText ? DbType.String : DbType.Guid);
+            AddParameter(command, "@instanzId", instanzIdAlsText ? instanzId.ToString("D") : instanzId, instanzIdAlsText ? DbType.String : DbType.Guid);
             AddParameter(command, "@modulName", _optionen.AktuellesModul.ModulName, DbType.String);
             AddParameter(command, "@mitarbeiterId", mitarbeiterId ?? (object)DBNull.Value, DbType.Int32);
             AddParameter(command, "@anwendungsBenutzer", NullWennLeer(anwendungsBenutzer), DbType.String);
@@ -422,7 +422,7 @@ SELECT @result;";
 
         private static object NullWennLeer(string wert)
         {
-            return string.IsNullOrWhiteSpace(wert) ? (object)DBNull.Value : wert.Trim();
+            return string.IsNullOrWhiteSpace(wert) ? DBNull.Value : wert.Trim();
         }
 
         private static string GetString(DbDataReader reader, int ordinal)
@@ -437,7 +437,7 @@ SELECT @result;";
 
         private static int? GetNullableInt32(DbDataReader reader, int ordinal)
         {
-            return reader.IsDBNull(ordinal) ? (int?)null : Convert.ToInt32(reader.GetValue(ordinal), CultureInfo.InvariantCulture);
+            return reader.IsDBNull(ordinal) ? null : Convert.ToInt32(reader.GetValue(ordinal), CultureInfo.InvariantCulture);
         }
     }
 

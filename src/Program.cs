@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Data.Common;
 using System.Globalization;
 using System.Linq;
 using System.Threading;
@@ -38,7 +37,7 @@ namespace Arbeitszeiterfassung.Sitzungspruefung
                 DatenbankTyp = datenbankTyp.Value,
                 VerbindungErstellen = () => datenbankTyp == ProgrammDatenbankTyp.MySql
                     ? new MySqlConnection(verbindungszeichenfolge)
-                    : (DbConnection)new SqlConnection(verbindungszeichenfolge),
+                    : new SqlConnection(verbindungszeichenfolge),
                 AktuellesModul = modul
             };
             var repository = new DatenbankSitzungsRepository(optionen);
